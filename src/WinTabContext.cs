@@ -75,11 +75,11 @@ namespace ProjectVodka
             {
                 // The driver's default context fills every field first; the lines below override
                 // only options, packet contents and modes.
-                WinTab.WTInfo(InfoCategory.DEFCONTEXT, 0, (void*)srLogContext);
+                WinTabInvoker.WTInfo((uint)InfoCategory.DEFCONTEXT, 0, (void*)srLogContext);
                 // MESSAGES makes the driver post packet messages to hWnd, which
                 // WinTabMessenger.WndProc handles.
                 this.m_srLogContext.lcOptions = ContextOption.SYSTEM | ContextOption.MESSAGES | ContextOption.CSRMESSAGES;
-                this.m_srLogContext.lcPktData = WTPKT.STATUS | WTPKT.CHANGED | WTPKT.CURSOR | WTPKT.BUTTONS | WTPKT.NORMAL_PRESSURE;
+                this.m_srLogContext.lcPktData = WTPKT.STATUS | WTPKT.CHANGED | WTPKT.CURSOR | WTPKT.BUTTONS | WTPKT.X | WTPKT.Y | WTPKT.NORMAL_PRESSURE;
                 // BUTTONS in relative mode yields the UP/DOWN codes that the messenger switches
                 // on.
                 this.m_srLogContext.lcPktMode = WTPKT.BUTTONS;
@@ -87,7 +87,7 @@ namespace ProjectVodka
 
                 // If the open fails, m_hCTX stays zero and IsValid reports false; the method still
                 // returns this.
-                this.m_hCTX = WinTab.WTOpen(hWnd, (void*)srLogContext, Convert.ToInt32(bEnable));
+                this.m_hCTX = WinTabInvoker.WTOpen(hWnd, (void*)srLogContext, Convert.ToInt32(bEnable));
             }
 
             // Recorded even when the open failed.
@@ -104,7 +104,7 @@ namespace ProjectVodka
             // Closing an unopened or already closed context throws, so check IsValid first.
             if (m_hCTX != IntPtr.Zero)
             {
-                WinTab.WTClose(m_hCTX);
+                WinTabInvoker.WTClose(m_hCTX);
                 // Zeroing stops the finaliser from closing the same handle again.
                 m_hCTX = IntPtr.Zero;
             }
@@ -118,7 +118,7 @@ namespace ProjectVodka
         /// <returns>True if the dialog box was displayed; false otherwise</returns>
         public bool Config(IntPtr hWnd)
         {
-            return WinTab.WTConfig(m_hCTX, hWnd);
+            return WinTabInvoker.WTConfig(m_hCTX, hWnd) != 0;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace ProjectVodka
             set {
                 // Skips the native call when the state is unchanged.
                 if (m_bEnabled == value) return;
-                WinTab.WTEnable(m_hCTX, Convert.ToInt32(value));
+                WinTabInvoker.WTEnable(m_hCTX, Convert.ToInt32(value));
                 // The cached flag is updated whether or not WTEnable succeeded.
                 m_bEnabled = value;
             }
@@ -144,7 +144,7 @@ namespace ProjectVodka
         {
             // Nonzero raises the context to the top of the overlap order; zero lowers it to the
             // bottom.
-            WinTab.WTOverlap(m_hCTX, Convert.ToInt16(bOverlap));
+            WinTabInvoker.WTOverlap(m_hCTX, Convert.ToInt16(bOverlap));
         }
 
         /// <summary>
