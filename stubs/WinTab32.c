@@ -146,7 +146,6 @@ uint32_t WTInfoW(uint32_t category, uint32_t index, void *buf)
     lc.lcInExtX = lc.lcOutExtX = 15200;
     lc.lcInExtY = lc.lcOutExtY = 9500;
     lc.lcInExtZ = lc.lcOutExtZ = 1024;
-    lc.lcSysMode = 0;
     lc.lcSysExtX = 1920;
     lc.lcSysExtY = 1080;
     memcpy(buf, &lc, sizeof lc);
