@@ -13,6 +13,10 @@ namespace ProjectVodka
         private IntPtr m_hCTX;
         private bool m_bEnabled;
         /// <summary>
+        /// Set by Open: a wrapper restored from a handle does not own it, so its finaliser leaves it open.
+        /// </summary>
+        private bool m_bOwner;
+        /// <summary>
         /// Kept as a field so Open can pin it and hand its address to the driver.
         /// </summary>
         private LOGCONTEXT m_srLogContext;
@@ -40,7 +44,7 @@ namespace ProjectVodka
         ~WinTabContext()
         {
             // The check is needed because Close throws on a zero handle.
-            if (this.IsValid) Close();
+            if (this.m_bOwner && this.IsValid) Close();
         }
 
         /// <summary>
@@ -50,7 +54,7 @@ namespace ProjectVodka
         public static explicit operator WinTabContext(IntPtr x)
         {
             // No context is opened here; the wrapper takes the handle as is, and its finaliser
-            // will close it if it is still held.
+            // leaves it to the wrapper that opened it.
             return new WinTabContext(x);
         }
         /// <summary>
@@ -92,6 +96,7 @@ namespace ProjectVodka
 
             // Recorded even when the open failed.
             this.m_bEnabled = bEnable;
+            this.m_bOwner = true;
 
             return this;
         }

@@ -84,6 +84,14 @@ namespace ProjectVodka.Tests
             IntPtr handle = (IntPtr)context;
             Assert.NotEqual(IntPtr.Zero, handle);
             Assert.Equal(handle, (IntPtr)(WinTabContext)handle);
+
+            // A wrapper restored from the handle and collected leaves the context open.
+            Thread thread = new Thread(() => Assert.True(((WinTabContext)handle).IsValid));
+            thread.Start();
+            thread.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(context.Config(IntPtr.Zero));
         }
 
         [Fact]
