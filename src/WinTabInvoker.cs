@@ -28,8 +28,8 @@ namespace ProjectVodka
             if (hWintab == IntPtr.Zero) return false;
 
             // If any export is missing, GetProcAddress yields zero and
-            // GetDelegateForFunctionPointer throws on it, so the catch below turns that into a
-            // false result instead of an exception.
+            // GetDelegateForFunctionPointer throws on it, so the catch below frees the library and
+            // turns that into a false result instead of an exception.
             try
             {
                 // Load the individual functions
@@ -62,7 +62,7 @@ namespace ProjectVodka
                 WTOverlap = (WTOverlapDelegate)Marshal.GetDelegateForFunctionPointer(hWTOverlap, typeof(WTOverlapDelegate));
                 WTConfig = (WTConfigDelegate)Marshal.GetDelegateForFunctionPointer(hWTConfig, typeof(WTConfigDelegate));
             }
-            catch (Exception) { return false; }
+            catch (Exception) { FreeLibrary(hWintab); return false; }
 
             // Well then, we are now set for basically all functions
             m_Valid = true;
