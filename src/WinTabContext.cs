@@ -79,7 +79,7 @@ namespace ProjectVodka
             {
                 // The driver's default context fills every field first; the lines below override
                 // only options, packet contents and modes.
-                WinTabInvoker.WTInfo((uint)InfoCategory.DEFCONTEXT, 0, (void*)srLogContext);
+                WinTabInvoker.WTInfo((uint)InfoCategory.DEFCONTEXT, 0, srLogContext);
                 // MESSAGES makes the driver post packet messages to hWnd, which
                 // WinTabMessenger.WndProc handles.
                 this.m_srLogContext.lcOptions = ContextOption.SYSTEM | ContextOption.MESSAGES | ContextOption.CSRMESSAGES;
@@ -91,7 +91,7 @@ namespace ProjectVodka
 
                 // If the open fails, m_hCTX stays zero and IsValid reports false; the method still
                 // returns this.
-                this.m_hCTX = WinTabInvoker.WTOpen(hWnd, (void*)srLogContext, Convert.ToInt32(bEnable));
+                this.m_hCTX = WinTabInvoker.WTOpen(hWnd, srLogContext, Convert.ToInt32(bEnable));
             }
 
             // Recorded even when the open failed.

@@ -47,7 +47,7 @@ namespace ProjectVodka
             {
                 // For WT_PACKET the serial number comes from WParam and the owning context handle
                 // from LParam.
-                WinTabInvoker.WTPacket(m.LParam, (uint)m.WParam, (void*)&pea.pkts);
+                WinTabInvoker.WTPacket(m.LParam, (uint)m.WParam, &pea.pkts);
 
                 // NewPackets is raised for every packet, before any of the more specific events.
                 if (NewPackets != null)
