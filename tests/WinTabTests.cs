@@ -62,7 +62,7 @@ namespace ProjectVodka.Tests
             messenger.CursorChange += e => log("CursorChange", e);
             foreach (int serial in serials)
             {
-                Message m = Message.Create(IntPtr.Zero, 0x7FF0, (IntPtr)serial, (IntPtr)context);
+                Message m = Message.Create(IntPtr.Zero, (int)PACKETHEADER.WT_PACKET, (IntPtr)serial, (IntPtr)context);
                 Assert.True(messenger.WndProc(ref m));
             }
             return events;
