@@ -32,10 +32,10 @@ namespace ProjectVodka
         /// <summary>
         /// Converts a specified context
         /// </summary>
-        /// <param name="i">An integer referring to an existing context</param>
-        public WinTabContext(IntPtr i)
+        /// <param name="hCTX">An integer referring to an existing context</param>
+        public WinTabContext(IntPtr hCTX)
         {
-            this.m_hCTX = i;
+            this.m_hCTX = hCTX;
         }
 
         /// <summary>
